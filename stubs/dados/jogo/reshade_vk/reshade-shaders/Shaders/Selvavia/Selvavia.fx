@@ -1,0 +1,1 @@
+// placeholder dos efeitos do Selvavia
