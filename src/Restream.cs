@@ -15,7 +15,7 @@ namespace Selvavia
 
         static string Exe()
         {
-            return Path.Combine(Path.Combine(Pastas.Dados, "ffmpeg"), "ffmpeg.exe");
+            return Path.Combine(Pastas.Dados, "ffmpeg", "ffmpeg.exe");
         }
 
         static string J(string t)
@@ -80,18 +80,12 @@ namespace Selvavia
                 string saidas = "[f=flv:onfail=ignore]" + string.Join("|[f=flv:onfail=ignore]", lista);
                 ProcessStartInfo psi = new ProcessStartInfo(Exe(),
                     "-hide_banner -loglevel error -i pipe:0 -map 0:v? -map 0:a? " + codec
-                    + " -f tee \"" + saidas + "\"");
-                psi.UseShellExecute = false;
-                psi.RedirectStandardInput = true;
-                psi.RedirectStandardError = true;
-                psi.CreateNoWindow = true;
+                    + " -f tee \"" + saidas + "\"") { UseShellExecute = false,
+                    RedirectStandardInput = true, RedirectStandardError = true, CreateNoWindow = true };
                 ultimoErro = "";
                 Process p = new Process { StartInfo = psi };
                 //guarda a ultima linha de erro pro Status
-                p.ErrorDataReceived += (s, e) =>
-                {
-                    if (!string.IsNullOrEmpty(e.Data)) ultimoErro = e.Data;
-                };
+                p.ErrorDataReceived += (s, e) => { if (!string.IsNullOrEmpty(e.Data)) ultimoErro = e.Data; };
                 p.Start();
                 p.BeginErrorReadLine();
                 proc = p;
