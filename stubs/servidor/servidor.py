@@ -2,7 +2,7 @@
 # pasta DADOS: jogo/ (arquivos do jogo), launcher/Selvavia.exe,
 # ffmpeg/ffmpeg.exe, avisos.json; grava falhas.log.
 # Uso: python3 servidor.py DADOS PORTA  (e ainda segura a porta 443)
-import hashlib, json, os, re, shutil, socket, sys, threading
+import hashlib, os, re, shutil, socket, sys, threading
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from urllib.parse import urlsplit, parse_qs
 
