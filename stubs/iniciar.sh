@@ -25,4 +25,6 @@ servidor=$!
 trap 'kill $servidor' EXIT
 cd "$run/launcher"
 export MONO_IOMAP=all
-if [ -n "$DISPLAY" ]; then mono Selvavia.exe; else xvfb-run -a mono Selvavia.exe; fi
+# keeps the server (and the X server) while a launcher from this folder runs, also one its update restarted
+lancar='mono Selvavia.exe; while pgrep -f "$PWD/Selvavia.exe" > /dev/null; do sleep 1; done'
+if [ -n "$DISPLAY" ]; then bash -c "$lancar"; else xvfb-run -a bash -c "$lancar"; fi
