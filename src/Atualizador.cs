@@ -222,21 +222,25 @@ namespace Selvavia
         /// </summary>
         private static void CarregarCache()
         {
-            if (cacheCarregado) return;
-            cacheCarregado = true;
-            try
+            // under the lock, so a second caller waits until the cache is filled
+            lock (cacheHash)
             {
-                string f = ArquivoCache();
-                if (!File.Exists(f)) return;
-                foreach (string linha in File.ReadAllLines(f))
+                if (cacheCarregado) return;
+                cacheCarregado = true;
+                try
                 {
-                    // Splits at the last '|' because the key itself contains '|' separators;
-                    // everything before it is the key and the rest is the hash.
-                    int i = linha.LastIndexOf('|');
-                    if (i > 0) cacheHash[linha.Substring(0, i)] = linha.Substring(i + 1);
+                    string f = ArquivoCache();
+                    if (!File.Exists(f)) return;
+                    foreach (string linha in File.ReadAllLines(f))
+                    {
+                        // Splits at the last '|' because the key itself contains '|' separators;
+                        // everything before it is the key and the rest is the hash.
+                        int i = linha.LastIndexOf('|');
+                        if (i > 0) cacheHash[linha.Substring(0, i)] = linha.Substring(i + 1);
+                    }
                 }
+                catch { }
             }
-            catch { }
         }
 
         /// <summary>SHA-256 de um arquivo local, com cache por tamanho+data.</summary>

@@ -193,7 +193,9 @@ namespace Selvavia
             }
             catch
             {
-                bridgeSecret = "selvavia_offline_key";
+                // sem ler ou gravar ponte.chave: uma chave aleatória só desta execução
+                if (string.IsNullOrEmpty(bridgeSecret) || bridgeSecret.Length < 32)
+                    bridgeSecret = Guid.NewGuid().ToString("N");
             }
 
             try
@@ -328,7 +330,22 @@ namespace Selvavia
                     int read = ns.Read(buf, 0, buf.Length);
                     if (read <= 0) return;
 
-                    string req = System.Text.Encoding.UTF8.GetString(buf, 0, read);
+                    // o corpo pode chegar em outros segmentos: lê até o fim do cabeçalho e o Content-Length
+                    MemoryStream recebido = new MemoryStream();
+                    recebido.Write(buf, 0, read);
+                    while (true)
+                    {
+                        string cab = System.Text.Encoding.ASCII.GetString(recebido.GetBuffer(), 0, (int)recebido.Length);
+                        int fimCab = cab.IndexOf("\r\n\r\n");
+                        System.Text.RegularExpressions.Match tam = System.Text.RegularExpressions.Regex.Match(
+                            fimCab >= 0 ? cab.Substring(0, fimCab) : "", @"\nContent-Length:\s*(\d+)", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                        if (fimCab >= 0 && (!tam.Success || recebido.Length >= fimCab + 4 + long.Parse(tam.Groups[1].Value))) break;
+                        read = ns.Read(buf, 0, buf.Length);
+                        if (read <= 0) break;
+                        recebido.Write(buf, 0, read);
+                    }
+
+                    string req = System.Text.Encoding.UTF8.GetString(recebido.GetBuffer(), 0, (int)recebido.Length);
                     string method = "GET";
                     string path = "/";
                     int firstSpace = req.IndexOf(' ');

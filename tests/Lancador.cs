@@ -27,7 +27,17 @@ public class Lancador : IDisposable
         Home = Path.Combine(Tmp, "home"); PastaDados = Path.Combine(Home, ".local/share/Selvavia");
         Sh("rm -rf '" + Tmp + "' && mkdir -p '" + Home + "' && cp -r '" + Raiz + "/run/launcher' '" + App + "' && cp -r '" + Raiz + "/run/dados' '" + Dados + "'");
         servidor = Process.Start(new ProcessStartInfo("bash", "-c \"exec python3 -u '" + Raiz + "/stubs/servidor/servidor.py' '" + Dados + "' 8080 > '" + Tmp + "/servidor.log' 2>&1\"") { UseShellExecute = false });
-        lancador = Iniciar(App, Home);
+        Reabrir();
+    }
+
+    // Stops the shared launcher if it runs, calls antes, and starts it again (through programa and args)
+    // until it serves its key.
+    public void Reabrir(Action antes = null, string programa = "mono", string args = "Selvavia.exe")
+    {
+        if (lancador != null) { try { lancador.Kill(); } catch { } lancador.WaitForExit(); }
+        if (antes != null) antes();
+        lancador = Iniciar(App, Home, programa, args);
+        Chave = null;
         for (int i = 0; i < 120 && Chave == null; i++)
         {
             Thread.Sleep(500);
@@ -36,9 +46,9 @@ public class Lancador : IDisposable
         Assert.NotNull(Chave);
     }
 
-    public static Process Iniciar(string pasta, string home)
+    public static Process Iniciar(string pasta, string home, string programa = "mono", string args = "Selvavia.exe")
     {
-        var psi = new ProcessStartInfo("mono", "Selvavia.exe") { UseShellExecute = false, WorkingDirectory = pasta };
+        var psi = new ProcessStartInfo(programa, args) { UseShellExecute = false, WorkingDirectory = pasta };
         psi.EnvironmentVariables["MONO_IOMAP"] = "all";
         psi.EnvironmentVariables["HOME"] = home;
         psi.EnvironmentVariables["XDG_DATA_HOME"] = Path.Combine(home, ".local/share");
