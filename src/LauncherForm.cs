@@ -23,7 +23,7 @@ namespace Selvavia
         private Process bridgeProcess;
         private HttpListener nativeBridgeListener;
         private Thread nativeBridgeThread;
-        private System.Net.Sockets.TcpListener tcpFallbackListener;
+        private TcpListener tcpFallbackListener;
         private Thread tcpFallbackThread;
 
         public LauncherForm()
@@ -215,7 +215,7 @@ namespace Selvavia
                 string edgePath = FindEdge();
                 if (!string.IsNullOrEmpty(edgePath))
                 {
-                    string lPath = Path.Combine(launcherDir, "perfil_edge");
+                    string edgeDataDir = Path.Combine(launcherDir, "perfil_edge");
                     string edgeArgs = string.Format(
                         "--app=\"{0}\" --user-data-dir=\"{1}\" --window-size=1280,820 --window-position=center " +
                         "--no-first-run --no-default-browser-check " +
@@ -223,7 +223,7 @@ namespace Selvavia
                         "--disable-extensions --disable-infobars --disable-notifications " +
                         "--disable-background-networking --disable-component-update --disable-sync --disable-pinch " +
                         "--app-id=SelvaviaLauncher",
-                        targetUrl, lPath);
+                        targetUrl, edgeDataDir);
                     Process.Start(new ProcessStartInfo()
                     {
                         FileName = edgePath,
@@ -254,7 +254,7 @@ namespace Selvavia
 
         private void StartNativeBridge()
         {
-            // Atualizador in-app (parcheador pr\u00f3prio): par\u00e1metros, pasta do jogo e detec\u00e7\u00e3o de jogo rodando.
+            // Atualizador in-app (parcheador próprio): parámetros, pasta do jogo e detecção de jogo rodando.
             Func<string> getDir = () => GetGameDir();
             Func<bool> jogoRodando = () => IsGameRunning();
             Atualizador.Init(serverUrl, getDir, jogoRodando);
@@ -294,7 +294,7 @@ namespace Selvavia
             {
                 try
                 {
-                    tcpFallbackListener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, Pastas.PortaPonte);
+                    tcpFallbackListener = new TcpListener(IPAddress.Loopback, Pastas.PortaPonte);
                     tcpFallbackListener.Start();
                     tcpFallbackThread = new Thread(TcpFallbackLoop);
                     tcpFallbackThread.IsBackground = true;
@@ -361,7 +361,7 @@ namespace Selvavia
 
                     if (method == "OPTIONS")
                     {
-                        byte[] okPsrn = System.Text.Encoding.UTF8.GetBytes(
+                        byte[] okOptions = System.Text.Encoding.UTF8.GetBytes(
                             "HTTP/1.1 200 OK\r\n" +
                             "Access-Control-Allow-Origin: *\r\n" +
                             "Access-Control-Allow-Methods: GET, POST, OPTIONS\r\n" +
@@ -369,7 +369,7 @@ namespace Selvavia
                             "Access-Control-Allow-Private-Network: true\r\n" +
                             "Content-Length: 0\r\n" +
                             "Connection: close\r\n\r\n");
-                        ns.Write(okPsrn, 0, okPsrn.Length);
+                        ns.Write(okOptions, 0, okOptions.Length);
                         return;
                     }
 
@@ -434,14 +434,14 @@ namespace Selvavia
                     }
                     else if (rota == "/conexao/status" || rota == "/conexao/reparar")
                     {
-                        bool hostOkPsrn, gwOkPsrn, protOkPsrn;
-                        string cs = Conexao.Verificar(serverUrl, out hostOkPsrn, out gwOkPsrn, out protOkPsrn);
-                        if (rota == "/conexao/reparar" && !(hostOkPsrn && gwOkPsrn))
+                        bool hostsOk, caOk, portaOk;
+                        string ip = Conexao.Verificar(serverUrl, out hostsOk, out caOk, out portaOk);
+                        if (rota == "/conexao/reparar" && !(hostsOk && caOk))
                         {
-                            Conexao.Reparar(cs, hostOkPsrn, gwOkPsrn);
-                            cs = Conexao.Verificar(serverUrl, out hostOkPsrn, out gwOkPsrn, out protOkPsrn);
+                            Conexao.Reparar(ip, hostsOk, caOk);
+                            ip = Conexao.Verificar(serverUrl, out hostsOk, out caOk, out portaOk);
                         }
-                        respJson = Conexao.Json(cs, hostOkPsrn, gwOkPsrn, protOkPsrn);
+                        respJson = Conexao.Json(ip, hostsOk, caOk, portaOk);
                         status = 200;
                     }
                     else if (rota.StartsWith("/atualizacoes/"))
@@ -464,16 +464,16 @@ namespace Selvavia
                         string accessToken = ExtractJsonValue(body, "access_token");
                         string refreshToken = ExtractJsonValue(body, "refresh_token");
 
-                        string jogarErrPsrn = File.Exists(exe) ? Conexao.Garantir(serverUrl) : "";
+                        string garante = File.Exists(exe) ? Conexao.Garantir(serverUrl) : "";
 
                         if (!File.Exists(exe))
                         {
                             respJson = string.Format("{{\"erro\":\"Selvavia.exe não encontrado em {0}\"}}", gameDir.Replace("\\", "\\\\"));
                             status = 404;
                         }
-                        else if (jogarErrPsrn.Length > 0)
+                        else if (garante.Length > 0)
                         {
-                            respJson = "{\"erro\":\"" + jogarErrPsrn.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"}";
+                            respJson = "{\"erro\":\"" + garante.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"}";
                             status = 503;
                         }
                         else
@@ -493,10 +493,8 @@ namespace Selvavia
                             Process gameProcess = Process.Start(psi);
                             VisualSelvavia.Vigiar(gameProcess, gameDir);
                             VigiaFechamento.Iniciar(gameProcess, serverUrl, accessToken, gameDir, VisualSelvavia.UltimoAtivo);
-                            Func<bool> ajudasTcp = () => IsGameRunning();
-                            AvisosDoJogo.Iniciar(serverUrl, accessToken, gameDir, ajudasTcp);
-                            Func<bool> discTcp = () => IsGameRunning();
-                            DiscordPresenca.Iniciar(discTcp);
+                            AvisosDoJogo.Iniciar(serverUrl, accessToken, gameDir, IsGameRunning);
+                            DiscordPresenca.Iniciar(IsGameRunning);
                             respJson = "{\"ok\":true}";
                             status = 200;
                         }
@@ -683,14 +681,14 @@ namespace Selvavia
 
                 if (path == "/conexao/status" || path == "/conexao/reparar")
                 {
-                    bool hostOk, gwOk, protOk;
-                    string st = Conexao.Verificar(serverUrl, out hostOk, out gwOk, out protOk);
-                    if (path == "/conexao/reparar" && !(hostOk && gwOk))
+                    bool hostsOk, caOk, portaOk;
+                    string ip = Conexao.Verificar(serverUrl, out hostsOk, out caOk, out portaOk);
+                    if (path == "/conexao/reparar" && !(hostsOk && caOk))
                     {
-                        Conexao.Reparar(st, hostOk, gwOk);
-                        st = Conexao.Verificar(serverUrl, out hostOk, out gwOk, out protOk);
+                        Conexao.Reparar(ip, hostsOk, caOk);
+                        ip = Conexao.Verificar(serverUrl, out hostsOk, out caOk, out portaOk);
                     }
-                    SendJson(res, 200, Conexao.Json(st, hostOk, gwOk, protOk));
+                    SendJson(res, 200, Conexao.Json(ip, hostsOk, caOk, portaOk));
                     return;
                 }
 
@@ -707,7 +705,7 @@ namespace Selvavia
                 if (path == "/jogar" && req.HttpMethod == "POST")
                 {
                     // Fecha qualquer cliente antigo preso antes de abrir o novo (evita o
-                    // cliente velho roubar a conex\u00e3o e exigir fechar-e-reabrir).
+                    // cliente velho roubar a conexão e exigir fechar-e-reabrir).
                     KillStaleGameInstances();
                     string body = "";
                     using (StreamReader reader = new StreamReader(req.InputStream, req.ContentEncoding))
@@ -726,7 +724,7 @@ namespace Selvavia
                         return;
                     }
 
-                    // garante a conex\u00e3o com o servidor antes de abrir o jogo
+                    // garante a conexão com o servidor antes de abrir o jogo
                     string garante = Conexao.Garantir(serverUrl);
                     if (garante.Length > 0)
                     {
@@ -749,10 +747,8 @@ namespace Selvavia
                     Process gameProcess = Process.Start(psi);
                     VisualSelvavia.Vigiar(gameProcess, gameDir);
                     VigiaFechamento.Iniciar(gameProcess, serverUrl, accessToken, gameDir, VisualSelvavia.UltimoAtivo);
-                    Func<bool> ajudasNativo = () => IsGameRunning();
-                    AvisosDoJogo.Iniciar(serverUrl, accessToken, gameDir, ajudasNativo);
-                    Func<bool> discNativo = () => IsGameRunning();
-                    DiscordPresenca.Iniciar(discNativo);
+                    AvisosDoJogo.Iniciar(serverUrl, accessToken, gameDir, IsGameRunning);
+                    DiscordPresenca.Iniciar(IsGameRunning);
                     SendJson(res, 200, "{\"ok\":true}");
                     return;
                 }
@@ -770,46 +766,46 @@ namespace Selvavia
                     return;
                 }
 
-                // \u00c1udio: o lan\u00e7ador captura o som e o envia na resposta.
+                // Áudio: o lançador captura o som e o envia na resposta.
                 if (path == "/audio-microfone")
                 {
                     res.StatusCode = 200;
                     res.ContentType = "application/octet-stream";
                     res.SendChunked = true;
-                    string errM = AudioSistema.CapturarMicrofone(res.OutputStream, 0);
+                    AudioSistema.CapturarMicrofone(res.OutputStream, 0);
                     try { res.Close(); } catch { }
                     return;
                 }
                 if (path == "/audio-sistema")
                 {
-                    // modo: "jogo" = s\u00f3 o som do jogo; "tudo" = qualquer som do Windows.
+                    // modo: "jogo" = só o som do jogo; "tudo" = qualquer som do Windows.
                     string modo = req.QueryString["modo"] ?? "jogo";
-                    int pidS = 0;
-                    int modoS = 0;
+                    int pid = 0;
+                    int modoCaptura = 0;
                     if (modo == "tudo")
                     {
-                        pidS = Process.GetCurrentProcess().Id;
-                        modoS = 1;
+                        pid = Process.GetCurrentProcess().Id;
+                        modoCaptura = 1;
                     }
                     else
                     {
                         string gamePath = Path.GetFullPath(gameExe);
-                        Process[] procsAd = Process.GetProcessesByName("Selvavia");
-                        for (int ai = 0; ai < procsAd.Length; ai++)
+                        Process[] procs = Process.GetProcessesByName("Selvavia");
+                        for (int ai = 0; ai < procs.Length; ai++)
                         {
-                            Process p = procsAd[ai];
+                            Process p = procs[ai];
                             if (p.Id == Process.GetCurrentProcess().Id) continue;
                             try
                             {
                                 if (string.Equals(p.MainModule.FileName, gamePath, StringComparison.OrdinalIgnoreCase))
                                 {
-                                    pidS = p.Id;
+                                    pid = p.Id;
                                     break;
                                 }
                             }
                             catch { }
                         }
-                        if (pidS == 0)
+                        if (pid == 0)
                         {
                             SendJson(res, 404, "{\"erro\":\"o jogo nao esta aberto\"}");
                             return;
@@ -818,7 +814,7 @@ namespace Selvavia
                     res.StatusCode = 200;
                     res.ContentType = "application/octet-stream";
                     res.SendChunked = true;
-                    string err = AudioSistema.Capturar(pidS, modoS, res.OutputStream, 0);
+                    AudioSistema.Capturar(pid, modoCaptura, res.OutputStream, 0);
                     try { res.Close(); } catch { }
                     return;
                 }
@@ -837,7 +833,7 @@ namespace Selvavia
                     return;
                 }
 
-                // Restream: envia a transmiss\u00e3o ao vivo para as plataformas.
+                // Restream: envia a transmissão ao vivo para as plataformas.
                 if (path.StartsWith("/restream/"))
                 {
                     try
@@ -886,7 +882,7 @@ namespace Selvavia
                     }
                 }
 
-                // grava\u00e7\u00e3o da tela: inicia/envia/para
+                // gravação da tela: inicia/envia/para
                 if (path.StartsWith("/gravacao/"))
                 {
                     try
