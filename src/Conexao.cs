@@ -27,12 +27,12 @@ namespace Selvavia
             try
             {
                 string host = new Uri(url).Host;
-                IPAddress l;
-                if (IPAddress.TryParse(host, out l)) return l.ToString();
-                IPAddress[] ats = Dns.GetHostAddresses(host);
-                for (int i = 0; i < ats.Length; i++)
-                    if (ats[i].AddressFamily == AddressFamily.InterNetwork)
-                        return ats[i].ToString();
+                IPAddress literal;
+                if (IPAddress.TryParse(host, out literal)) return literal.ToString();
+                IPAddress[] enderecos = Dns.GetHostAddresses(host);
+                for (int i = 0; i < enderecos.Length; i++)
+                    if (enderecos[i].AddressFamily == AddressFamily.InterNetwork)
+                        return enderecos[i].ToString();
             }
             catch {}
             return "";
@@ -46,7 +46,7 @@ namespace Selvavia
             {
                 string[] ls = File.ReadAllLines(HostsPath());
                 //cada nome tem que estar no hosts com o IP certo
-                foreach (string nome in Conexao.NOMES)
+                foreach (string nome in NOMES)
                 {
                     string nd = nome + "." + Pastas.Dominio;
                     bool achei = false;
@@ -138,11 +138,11 @@ namespace Selvavia
         {
             if (DominioPublico())
             {
-                string ipP = IpServidor("https://gameserver." + Pastas.Dominio + "/");
+                string ipPublico = IpServidor("https://gameserver." + Pastas.Dominio + "/");
                 hostsOk = true; //nao se aplica
                 caOk = true; //cert publico, confiado direto pelo Windows
-                portaOk = ipP.Length == 0 ? false : PortaOk(ipP);
-                return ipP;
+                portaOk = ipPublico.Length == 0 ? false : PortaOk(ipPublico);
+                return ipPublico;
             }
             string ip = IpServidor(url);
             hostsOk = ip.Length == 0 ? false : HostsOk(ip);
@@ -187,24 +187,24 @@ namespace Selvavia
                 sb.AppendLine("@echo off");
                 sb.AppendLine("set H=%WINDIR%\\System32\\drivers\\etc\\hosts");
                 //o marcador depende do dominio
-                string Dom = Pastas.Dominio;
+                string dom = Pastas.Dominio;
                 IPAddress ipValido;
-                if (Dom == null || !Regex.IsMatch(Dom, "^[A-Za-z0-9.-]+$")
+                if (dom == null || !Regex.IsMatch(dom, "^[A-Za-z0-9.-]+$")
                     || !IPAddress.TryParse(ip, out ipValido)
                     || ipValido.ToString() != ip) return;
-                string cab = Dom == "thehunter.com"
+                string cab = dom == "thehunter.com"
                     ? "# Selvavia Server Connection"
-                    : "# Selvavia " + Dom;
-                string pad = "";
-                foreach (string nome in Conexao.NOMES)
-                    pad += " /C:\"" + nome + "." + Dom + "\"";
-                sb.AppendLine("findstr /V /I" + pad + " /C:\"" + cab
+                    : "# Selvavia " + dom;
+                string filtros = "";
+                foreach (string nome in NOMES)
+                    filtros += " /C:\"" + nome + "." + dom + "\"";
+                sb.AppendLine("findstr /V /I" + filtros + " /C:\"" + cab
                     + "\" \"%H%\" > \"%TEMP%\\selvavia_hosts.tmp\"");
                 sb.AppendLine("echo.>> \"%TEMP%\\selvavia_hosts.tmp\"");
                 sb.AppendLine("echo " + cab
                     + ">> \"%TEMP%\\selvavia_hosts.tmp\"");
-                foreach (string nome in Conexao.NOMES)
-                    sb.AppendLine("echo " + ip + " " + nome + "." + Dom
+                foreach (string nome in NOMES)
+                    sb.AppendLine("echo " + ip + " " + nome + "." + dom
                         + ">> \"%TEMP%\\selvavia_hosts.tmp\"");
                 sb.AppendLine("copy /Y \"%TEMP%\\selvavia_hosts.tmp\" \"%H%\" >nul");
                 sb.AppendLine("del \"%TEMP%\\selvavia_hosts.tmp\"");
