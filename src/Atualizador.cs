@@ -257,8 +257,8 @@ namespace Selvavia
 
             string sha;
             using (var fs = new FileStream(arq, FileMode.Open, FileAccess.Read, FileShare.Read, 1 << 20))
-            using (var sha1 = SHA256.Create())
-                sha = BitConverter.ToString(sha1.ComputeHash(fs)).Replace("-", "").ToLowerInvariant();
+            using (var h = SHA256.Create())
+                sha = BitConverter.ToString(h.ComputeHash(fs)).Replace("-", "").ToLowerInvariant();
 
             // The whole cache file is rewritten on every new hash, under the lock so two hashing
             // threads cannot interleave writes. A write failure only loses persistence; the
@@ -358,7 +358,7 @@ namespace Selvavia
             var itens = LerManifesto();
             var sb = new StringBuilder();
             int pendentes = 0;
-            long gb = 0;
+            long bytesPendentes = 0;
             sb.Append("{\"ok\":true,\"pendentes\":[");
             foreach (var it in itens)
             {
@@ -367,13 +367,13 @@ namespace Selvavia
                 string motivo = Motivo(it, false);
                 if (motivo.Length == 0) continue;
                 // Sums the sizes of pending files; 1610612736 bytes is reported as 1.50.
-                gb += it.Tamanho;
+                bytesPendentes += it.Tamanho;
                 if (pendentes++ > 0) sb.Append(",");
                 sb.Append("{\"caminho\":\"" + J(it.Caminho) + "\",\"motivo\":\"" + motivo + "\",\"tamanho\":" + it.Tamanho + "}");
             }
             sb.Append("],\"total_pendentes\":" + pendentes +
                       ",\"atualizado\":" + (pendentes == 0 ? "true" : "false") +
-                      ",\"gb_pendentes\":" + (gb / 1073741824.0).ToString("0.00", System.Globalization.CultureInfo.InvariantCulture) +
+                      ",\"gb_pendentes\":" + (bytesPendentes / 1073741824.0).ToString("0.00", System.Globalization.CultureInfo.InvariantCulture) +
                       ",\"jogo_instalado\":" + (File.Exists(Path.Combine(pastaJogo(), "Selvavia.exe")) ? "true" : "false") +
                       ",\"pasta_jogo\":\"" + J(pastaJogo()) + "\"" +
                       ",\"servidor\":\"" + J(servidor) + "\"}");
@@ -391,19 +391,19 @@ namespace Selvavia
             try
             {
                 var itens = LerManifesto();
-                long gb = 0, gbAusente = 0;
+                long bytesNoServidor = 0, bytesAusentes = 0;
                 int ausentes = 0;
                 foreach (var it in itens)
                 {
-                    gb += it.Tamanho;
-                    if (!File.Exists(Local(it.Caminho))) { ausentes++; gbAusente += it.Tamanho; }
+                    bytesNoServidor += it.Tamanho;
+                    if (!File.Exists(Local(it.Caminho))) { ausentes++; bytesAusentes += it.Tamanho; }
                 }
                 return "{" + baseResp + ",\"ok\":true,\"status_http\":200,\"segundos\":" +
                        (DateTime.Now - inicio).TotalSeconds.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture) +
                        ",\"arquivos_no_servidor\":" + itens.Count +
-                       ",\"gb_no_servidor\":" + (gb / 1073741824.0).ToString("0.0", System.Globalization.CultureInfo.InvariantCulture) +
+                       ",\"gb_no_servidor\":" + (bytesNoServidor / 1073741824.0).ToString("0.0", System.Globalization.CultureInfo.InvariantCulture) +
                        ",\"ausentes\":" + ausentes +
-                       ",\"ausentes_gb\":" + (gbAusente / 1073741824.0).ToString("0.0", System.Globalization.CultureInfo.InvariantCulture) + "}";
+                       ",\"ausentes_gb\":" + (bytesAusentes / 1073741824.0).ToString("0.0", System.Globalization.CultureInfo.InvariantCulture) + "}";
             }
             catch (Exception e)
             {
@@ -425,8 +425,8 @@ namespace Selvavia
                 // gives 25.0, and Min caps it at 100.
                 if (totalBytes > 0) pc = Math.Min(100.0, 100.0 * feitosBytes / totalBytes);
                 else pc = estado == "concluido" ? 100.0 : 0.0;   // nada faltava nesta atualização
-                string b;
-                lock (falhas) b = "[" + string.Join(",", falhas.Select(delegate (string f) { return "\"" + J(f) + "\""; }).ToArray()) + "]";
+                string listaFalhas;
+                lock (falhas) listaFalhas = "[" + string.Join(",", falhas.Select(delegate (string f) { return "\"" + J(f) + "\""; }).ToArray()) + "]";
                 // The message comes from the phase: a running count while downloading, erroAtual
                 // on error, and the raw state name otherwise.
                 string mensagem = estado == "baixando" ? "Baixando " + feitosArq + " de " + totalArq + ": " + arquivoAtual
@@ -444,7 +444,7 @@ namespace Selvavia
                        ",\"total_arquivos\":" + totalArq +
                        ",\"porcentagem\":" + pc.ToString("0.0", System.Globalization.CultureInfo.InvariantCulture) +
                        ",\"mensagem\":\"" + J(mensagem) + "\"" +
-                       ",\"falhas\":" + b +
+                       ",\"falhas\":" + listaFalhas +
                        ",\"ativo\":" + (executando ? "true" : "false") +
                        ",\"bytes_arquivo\":" + Math.Max(0L, feitosBytes - baseArquivo) +
                        ",\"bytes_arquivo_total\":" + tamanhoAtual +
@@ -626,7 +626,7 @@ namespace Selvavia
             if (it.Tamanho > 0 && tam != it.Tamanho)
                 throw new IOException("download incompleto (" + tam + " de " + it.Tamanho + " bytes): " + it.Caminho);
             if (it.Sha.Length > 0 && ShaArquivo(parcial) != it.Sha)
-                throw new System.IO.InvalidDataException("arquivo corrompido no download: " + it.Caminho);
+                throw new InvalidDataException("arquivo corrompido no download: " + it.Caminho);
             // The existing file is deleted first because File.Move on .NET Framework does not
             // overwrite. The verified .part becomes the final name only after both checks pass.
             if (File.Exists(destino)) File.Delete(destino);
