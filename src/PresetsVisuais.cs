@@ -189,20 +189,20 @@ namespace Selvavia
                 // True unless the preset is only unreleased. A refused preset then shows as
                 // indisponivel, an unreleased one as em_breve, and one with an empty reason as
                 // instalado.
-                bool wipEspera = (m != "Este preset ainda não foi lançado.");
+                bool lancado = (m != "Este preset ainda não foi lançado.");
                 if (i > 0) sb.Append(",");
-                sb.Append("{\"id\":" + Js(Ids[i]) + ",\"nome\":" + Js(Nomes[i]) + ",\"descricao\":" + Js(Descricoes[i]) + ",\"estado\":" + Js(m.Length == 0 ? "instalado" : (wipEspera ? "indisponivel" : "em_breve")) + ",\"motivo\":" + Js(m) + "}");
+                sb.Append("{\"id\":" + Js(Ids[i]) + ",\"nome\":" + Js(Nomes[i]) + ",\"descricao\":" + Js(Descricoes[i]) + ",\"estado\":" + Js(m.Length == 0 ? "instalado" : (lancado ? "indisponivel" : "em_breve")) + ",\"motivo\":" + Js(m) + "}");
             }
             // Recomendado gives classic_hd when memory is unknown, nextgen from 3584 MB and
             // enhanced from 1536 MB, each 512 MB above that preset's minimum; a 2048 MB card
             // therefore gets enhanced.
             sb.Append("],\"recomendado\":" + Js(Recomendado()));
             long mb = PlacaMb(); if (mb > 0) sb.Append(",\"placa\":{\"nome\":" + Js(placaNome) + ",\"mb\":" + mb + "}");
-            string avisos = LerCampo(Path.Combine(Pasta(), "visual_ativo.json"), "aviso");
+            string aviso = LerCampo(Path.Combine(Pasta(), "visual_ativo.json"), "aviso");
             string ativo = Path.Combine(Pasta(), "visual_ativo.json");
             // The last launch is included only when visual_ativo.json has an ativo field.
             if (LerCampo(ativo, "ativo") != null)
-                sb.Append(",\"ultimo\":{\"pedido\":" + Js(LerCampo(ativo, "pedido")) + ",\"ativo\":" + Js(LerCampo(ativo, "ativo")) + ",\"motivo\":" + Js(LerCampo(ativo, "motivo")) + ",\"quando\":" + Js(LerCampo(ativo, "quando")) + (avisos != null ? ",\"aviso\":" + Js(avisos) : "") + "}");
+                sb.Append(",\"ultimo\":{\"pedido\":" + Js(LerCampo(ativo, "pedido")) + ",\"ativo\":" + Js(LerCampo(ativo, "ativo")) + ",\"motivo\":" + Js(LerCampo(ativo, "motivo")) + ",\"quando\":" + Js(LerCampo(ativo, "quando")) + (aviso != null ? ",\"aviso\":" + Js(aviso) : "") + "}");
             sb.Append("}");
             return sb.ToString();
         }

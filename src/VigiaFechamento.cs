@@ -64,7 +64,7 @@ namespace Selvavia
                 string txt;
                 // The file is opened with shared read, write and delete access, so a log still
                 // held open by the game or a graphics layer can be read.
-                using (var fs = new FileStream(caminho, System.IO.FileMode.Open, System.IO.FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
+                using (var fs = new FileStream(caminho, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
                 using (var sr = new StreamReader(fs)) txt = sr.ReadToEnd();
                 string[] ln = txt.Replace("\r", "").Split('\n');
                 int ini = Math.Max(0, ln.Length - linhas);
@@ -200,8 +200,8 @@ namespace Selvavia
                         js.Append("\"vulkan32_loader\":\"").Append(File.Exists(v32) ? "presente " + FileVersionInfo.GetVersionInfo(v32).FileVersion : "ausente").Append("\",");
                         var drivers = new System.Collections.Generic.List<string>();
                         foreach (var vista in new[] { Microsoft.Win32.RegistryView.Registry32, Microsoft.Win32.RegistryView.Registry64 })
-                        using (var basa = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, vista))
-                        using (var k = basa.OpenSubKey(@"SOFTWARE\Khronos\Vulkan\Drivers"))
+                        using (var raiz = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, vista))
+                        using (var k = raiz.OpenSubKey(@"SOFTWARE\Khronos\Vulkan\Drivers"))
                         {
                             // The registered driver value names are file paths. Each is tagged
                             // with the registry view it came from and flagged when that path does
@@ -257,7 +257,7 @@ namespace Selvavia
                             // Setting Proxy to null sends the request directly, without the system
                             // proxy.
                             q.Method = "POST"; q.ContentType = "application/json"; q.Timeout = 10000; q.Proxy = null; q.ContentLength = dados.Length;
-                            using (Stream fs = q.GetRequestStream()) { fs.Write(dados, 0, dados.Length); }
+                            using (Stream corpo = q.GetRequestStream()) { corpo.Write(dados, 0, dados.Length); }
                             using (q.GetResponse()) { }
                             break;
                         }

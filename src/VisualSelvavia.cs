@@ -22,7 +22,7 @@ namespace Selvavia
         // used if its files are present.
         string escolhido = PresetsVisuais.Escolhido(pastaJogo);
         string rs = Path.Combine(pastaJogo, "reshade_vk");
-        string tentar = escolhido, aplicado = "";
+        string tentar = escolhido, motivo = "";
         string falho = PresetsVisuais.Falha();
         // Reset first, so an early return leaves the original look recorded as active.
         ultimoAtivo = "original";
@@ -32,11 +32,11 @@ namespace Selvavia
             string m = PresetsVisuais.Motivo(pastaJogo, tentar);
             if (m.Length == 0 && tentar == falho) m = "na última vez o jogo fechou logo depois de abrir com " + PresetsVisuais.Nome(tentar) + ". Escolha " + PresetsVisuais.Nome(tentar) + " de novo em Ajustes > Visual para tentar outra vez.";
             if (m.Length == 0) break;
-            if (aplicado.Length == 0) aplicado = m;
+            if (motivo.Length == 0) motivo = m;
         }
         // When every step is refused, no layer variables are set and the game starts without
         // ReShade.
-        if (tentar == "original") { PresetsVisuais.RegistrarAtivo(escolhido, "original", aplicado); return; }
+        if (tentar == "original") { PresetsVisuais.RegistrarAtivo(escolhido, "original", motivo); return; }
         // Restores ReShade.ini from ReShade.padrao.ini when that file exists, then points its
         // PresetPath line at the chosen preset file. Errors here are ignored and the layer is
         // still enabled.
@@ -45,7 +45,7 @@ namespace Selvavia
         psi.EnvironmentVariables["VK_LAYER_PATH"] = rs;
         psi.EnvironmentVariables["VK_INSTANCE_LAYERS"] = "VK_LAYER_reshade";
         psi.EnvironmentVariables["RESHADE_BASE_PATH_OVERRIDE"] = rs;
-        PresetsVisuais.RegistrarAtivo(escolhido, tentar, aplicado);
+        PresetsVisuais.RegistrarAtivo(escolhido, tentar, motivo);
         ultimoAtivo = tentar;
     }
         /// <summary>
@@ -65,7 +65,7 @@ namespace Selvavia
         string preset = ultimoAtivo;
         // Only the two heavier presets are watched.
         if (preset != "enhanced" && preset != "nextgen") return;
-        new System.Threading.Thread(delegate()
+        new Thread(delegate()
         {
             DateTime inicio = DateTime.Now;
             bool avisado = false;
@@ -81,8 +81,8 @@ namespace Selvavia
                     try
                     {
                         string txt;
-                        using (var fs = new System.IO.FileStream(logReshade, System.IO.FileMode.Open, System.IO.FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
-                        using (var sr = new System.IO.StreamReader(fs)) txt = sr.ReadToEnd();
+                        using (var fs = new FileStream(logReshade, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
+                        using (var sr = new StreamReader(fs)) txt = sr.ReadToEnd();
                         if (System.Text.RegularExpressions.Regex.IsMatch(txt, @"Failed to compile '[^']*Selvavia\.fx'"))
                             PresetsVisuais.Avisar("O ReShade não conseguiu compilar os efeitos do Selvavia neste PC; o visual ficou incompleto.");
                     }
