@@ -20,7 +20,7 @@ public class Lancador : IDisposable
 
     public Lancador()
     {
-        Raiz = AppDomain.CurrentDomain.BaseDirectory;
+        Raiz = Path.GetDirectoryName(typeof(Lancador).Assembly.Location);
         while (!File.Exists(Path.Combine(Raiz, "Selvavia.csproj"))) Raiz = Path.GetDirectoryName(Raiz.TrimEnd('/'));
         Tmp = Path.Combine(Path.GetTempPath(), "selvavia-testes-" + Process.GetCurrentProcess().Id);
         App = Path.Combine(Tmp, "app"); Jogo = Path.Combine(App, "game"); Dados = Path.Combine(Tmp, "dados");
@@ -66,7 +66,9 @@ public class Lancador : IDisposable
     public Tuple<int, string> Pedir(string metodo, string rota, string corpo = null, string origem = null, bool comChave = true)
     {
         var req = (HttpWebRequest)WebRequest.Create("http://127.0.0.1:48100" + rota);
-        req.Method = metodo; req.Timeout = 120000; req.Proxy = null;
+        // A new connection each time: Mono's HttpListener can crash when a kept-alive connection
+        // times out just as its next request comes.
+        req.Method = metodo; req.Timeout = 120000; req.Proxy = null; req.KeepAlive = false;
         if (comChave) req.Headers["X-Ponte"] = Chave;
         if (origem != null) req.Headers["Origin"] = origem;
         if (corpo != null)

@@ -46,7 +46,7 @@ public class MidiaTestes
         for (int i = 0; i < clip.Length; i += 16384)
         {
             var req = (System.Net.HttpWebRequest)System.Net.WebRequest.Create("http://127.0.0.1:48100/restream/dados");
-            req.Method = "POST"; req.Headers["X-Ponte"] = l.Chave;
+            req.Method = "POST"; req.KeepAlive = false; req.Headers["X-Ponte"] = l.Chave;
             using (var s = req.GetRequestStream()) s.Write(clip, i, Math.Min(16384, clip.Length - i));
             using (req.GetResponse()) { }
         }
